@@ -13,7 +13,6 @@ namespace MyanReadDictionary;
 /// </summary>
 internal partial class App : Application
 {
-    private SearchWindow? _window;
     private Forms.NotifyIcon? _tray;
 
     protected override void OnStartup(StartupEventArgs e)
@@ -33,10 +32,14 @@ internal partial class App : Application
 
         var definitions = new DefinitionFetcher(new HttpClient { BaseAddress = new Uri("https://api.dictionaryapi.dev/") });
         var window = new SearchWindow(store!, new MissReporter(), definitions, new LookupPanel());
-        _window = window;
 
         var menu = new Forms.ContextMenuStrip();
-        menu.Items.Add("Quit", null, (_, _) => Quit());
+        menu.Items.Add("Quit", null, (_, _) =>
+        {
+            _tray?.Dispose();
+            window.CloseForGood();
+            Shutdown();
+        });
         _tray = new Forms.NotifyIcon
         {
             Icon = SystemIcons.Application,
@@ -52,12 +55,5 @@ internal partial class App : Application
         };
 
         window.Present();
-    }
-
-    private void Quit()
-    {
-        _tray?.Dispose();
-        _window?.CloseForGood();
-        Shutdown();
     }
 }
